@@ -69,7 +69,10 @@ public partial class App : Application
 
         // First run and token expiry both land in the sign-in window; a session already on hand is just
         // refreshed.
-        var service = await ResolveServiceAsync(Api, endedBecause);
+        // --mock runs the radio on the offline simulator: no control plane, sign-in or updates.
+        var service = Array.Exists(e.Args, arg => arg == "--mock")
+            ? new MockFrequencyService()
+            : await ResolveServiceAsync(Api, endedBecause);
         if (service is null)
         {
             Shutdown();
@@ -86,7 +89,7 @@ public partial class App : Application
             // exits without opening the main window.
             if (await Updates.CheckAtStartupAsync() is ({ } mandatory, _))
             {
-                new UpdateWindow(mandatory, startup: true, UpdateService.CurrentVersion, 0).ShowDialog();
+                new UpdateWindow(mandatory, mandatory: true, UpdateService.CurrentVersion, 0).ShowDialog();
                 Shutdown();
                 return;
             }
@@ -190,7 +193,7 @@ public partial class App : Application
         {
             // With no saved session, the network is skipped and sign-in opens straight away.
             var outcome = api.HasSession ? await api.RefreshAsync() : RefreshOutcome.SessionGone;
-            if (outcome == RefreshOutcome.Authenticated)
+            if (outcome == RefreshOutcome.Refreshed)
                 return new HttpFrequencyService(api);
 
             // Sign-in is not offered here, so the stored credential is not replaced. Startup ends

@@ -121,6 +121,11 @@ public partial class MainWindow : Window
         };
         SpySquare.Cancelled += (_, _) => _vm.CancelSecretPrompt();
 
+        // The wheels and the dial tape: volume, a step of tuning, and a drag or roll of the tape.
+        VolWheel.Delta += OnVolumeDelta;
+        TuneWheel.Delta += OnTuneDelta;
+        Dial.Tune += OnDialTune;
+
         // The mini-bar's photo instead of a flat fill.
         if (AssetLibrary.Brush("minibar", Stretch.UniformToFill) is { } miniBar) MiniBar.Background = miniBar;
         // The screen bezel over the dial window.
@@ -166,7 +171,7 @@ public partial class MainWindow : Window
         // Without an update service nothing is shown, and the latch is released so a later request
         // can try again.
         if (service is null) { _mandatoryShown = false; return; }
-        var window = new UpdateWindow(service, isMandatory: true, UpdateService.CurrentVersion,
+        var window = new UpdateWindow(service, mandatory: true, UpdateService.CurrentVersion,
             MandatoryGraceSeconds);
         // In mini mode the dialog is left unowned and centred on the screen rather than placed
         // over the small bar.
@@ -889,6 +894,43 @@ public partial class MainWindow : Window
             DirContent.Children.Add(BandRow(s));
     }
 
+    /// <summary>
+    /// Opens the drawer to DrawerHeight with the directory or the keypad in it, or closes it; a
+    /// closing drawer keeps its content until it has folded away. A directory that went stale
+    /// while closed is rebuilt as it opens.
+    /// </summary>
+    void SyncDrawers()
+    {
+        var open = _vm.DirOpen || _vm.KeypadOpen;
+        if (open)
+        {
+            DirDrawer.Visibility = _vm.DirOpen ? Visibility.Visible : Visibility.Collapsed;
+            KeypadDrawer.Visibility = _vm.KeypadOpen ? Visibility.Visible : Visibility.Collapsed;
+        }
+        if (_vm.DirOpen && _directoryStale) RefreshDirectory();
+        var slide = new DoubleAnimationUsingKeyFrames { Duration = DrawerDuration };
+        slide.KeyFrames.Add(new SplineDoubleKeyFrame(open ? DrawerHeight : 0, KeyTime.FromTimeSpan(DrawerDuration.TimeSpan), DrawerSpline));
+        DrawerHost.BeginAnimation(HeightProperty, slide);
+    }
+
+    /// <summary>
+    /// The spy square plays over the keypad while a secret code is asked for, and is cleared
+    /// away when the prompt ends.
+    /// </summary>
+    void SyncSecretPrompt()
+    {
+        if (_vm.SecretPromptKhz is not null)
+        {
+            SpySquare.Visibility = Visibility.Visible;
+            SpySquare.Begin();
+        }
+        else
+        {
+            SpySquare.Reset();
+            SpySquare.Visibility = Visibility.Collapsed;
+        }
+    }
+
     UIElement SectionLabel(string text) => new SpacedText
     {
         Text = text,
@@ -1110,8 +1152,8 @@ public partial class MainWindow : Window
 
     // ---- mouse / gesture plumbing -------------------------------------------
 
-    void OnVolumeDelta(object? sender, int units) => _vm.ChangeVolume(units);
-    void OnTuneDelta(object? sender, int units) => _vm.Nudge(units);
+    void OnVolumeDelta(object? sender, int units) { VolWheel.Value += units; _vm.ChangeVolume(units); }
+    void OnTuneDelta(object? sender, int units) { TuneWheel.Value += units; _vm.Nudge(units); }
     void OnDialTune(object? sender, int khz) => _vm.SetFreq(khz);
 
     void OnCabinetDrag(object sender, MouseButtonEventArgs e) { if (e.ButtonState == MouseButtonState.Pressed) DragMove(); }

@@ -25,7 +25,7 @@ public sealed class Station
     /// Now-playing text. Empty when the source has nothing to say.
     public string NowPlayingTag { get; set; } = "";
 
-    public StationLiveStage LiveState { get; set; } = StationLiveStage.Unscheduled;
+    public StationLiveStage LiveState { get; set; } = StationLiveStage.Unknown;
 
     /// Why the station is off the air. Null when not suspended. When suspended the
     /// station is never OnAir, but it keeps its frequency, its logo and its history.

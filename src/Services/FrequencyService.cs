@@ -40,6 +40,27 @@ public enum NetworkStatus { Offline, Connecting, Online, Disrupted }
 
 public enum ConflictResponse { TakeOver, WaitForLease, Stop, StopDisplaced }
 public enum RefreshFailureAction { Retry, Dead }
+
+/// <summary>
+/// How a credential rotation ended: a fresh pair stored, the credential kept for a later try, or
+/// the session over.
+/// </summary>
+public enum RefreshOutcome { Refreshed, KeepAndRetry, SessionGone }
+
+/// <summary>
+/// Automatic is the default: a tick of the dial or a re-tune, as opposed to the listener's own pick.
+/// </summary>
+public enum TuneIntent { Automatic, Deliberate }
+
+/// <summary>
+/// The node's reading of a station's stream. Unknown is the default: nothing has been read.
+/// </summary>
+public enum StreamHealth { Unknown, Live, Stalled }
+
+/// <summary>How a refused tune-by-number reads.</summary>
+public enum TuneByNumberOutcome { CodeNeeded, EmptyAir, Banned, Refused }
+
+public enum UpdateAction { None, Optional, Mandatory }
 public enum PasskeyPromptOutcome { Completed, Cancelled, NoCredential, Failed }
 public enum ListenFailureAction { Retry, Displaced, Unplayable, SessionOver, Suspended }
 

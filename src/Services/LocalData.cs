@@ -1,3 +1,5 @@
+using System.IO;
+
 namespace Tuner.Services;
 
 /// <summary>"Forget this device": removes what this app wrote to disk — the settings

@@ -2,6 +2,7 @@ namespace Tuner.Services;
 
 using Tuner.Models;
 using Tuner.Services.Api.Generated;
+using SuspensionClass = Tuner.Models.SuspensionClass;
 
 /// <summary>
 /// Presentation rules for <see cref="StationSuspension"/>: the card badge, the
@@ -20,9 +21,9 @@ public static class StationSuspensionPresentation
             return null;
         return new StationSuspension(
             ClassFromWire(wire.Class),
-            since: NullIfBlank(wire.Since),
-            reinstatable: wire.Reinstatable,
-            deletionScheduledAt: NullIfBlank(wire.DeletionScheduledAt));
+            Since: NullIfBlank(wire.Since),
+            Reinstatable: wire.Reinstatable,
+            DeletionScheduledAt: NullIfBlank(wire.DeletionScheduledAt));
     }
 
     /// <summary>

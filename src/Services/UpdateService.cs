@@ -80,7 +80,7 @@ public sealed class UpdateService
         // Record the outcome only once the download has actually FINISHED: an apply
         // can be triggered while this is still in flight, so an in-progress record
         // would leave it applying a package that's still being written.
-        await _mgr.DownloadUpdatesAsync(_pending, ct: ct);
+        await _mgr.DownloadUpdatesAsync(_pending, cancelToken: ct);
         // Reached only after the download completes. A throw or cancellation leaves the previous
         // value, so IsStaged stays false for this target.
         _stagedVersion = PendingVersion;

@@ -567,8 +567,8 @@ public sealed partial class TunerViewModel : CommunityToolkit.Mvvm.ComponentMode
         if (SecretPromptKhz is not int khz) return SecretJoin.Failed;
         var result = await _service.JoinWithCodeAsync(khz, code);
         // Any other result leaves the prompt open for a retry.
-        if (result is SecretJoin.Unlocked or SecretJoin.Banned) SecretPromptKhz = null;
-        if (result == SecretJoin.Unlocked)
+        if (result is SecretJoin.Joined or SecretJoin.Banned) SecretPromptKhz = null;
+        if (result == SecretJoin.Joined)
         {
             // The unlocked frequency may sit outside the current plan.
             WidenPlanForStations();

@@ -1,0 +1,48 @@
+using Tuner.Services;
+using Xunit;
+
+namespace Tuner.Tests;
+
+public class SessionEndTests
+{
+    [Fact]
+    public void EverySessionEndSurvivesTheRelaunch()
+    {
+        foreach (var reason in Enum.GetValues<SessionEndReason>())
+        {
+            var end = new SessionEnd(reason, "signed out from the web");
+            // The successor may be handed other arguments too, before and after.
+            string[] args = ["--relaunched", .. SessionEndNotice.ToArgs(end), "--other"];
+            Assert.Equal(end, SessionEndNotice.FromArgs(args));
+        }
+        Assert.Equal(new SessionEnd(SessionEndReason.AccountDeleted),
+            SessionEndNotice.FromArgs(SessionEndNotice.ToArgs(new SessionEnd(SessionEndReason.AccountDeleted, "  "))));
+    }
+
+    [Theory]
+    [InlineData]
+    [InlineData("--relaunched")]
+    [InlineData("--session-ended")]
+    [InlineData("--session-ended", "1")]
+    [InlineData("--session-ended", "revokedbyuser")]
+    [InlineData("--session-ended", "Banned")]
+    public void ArgumentsWithoutAKnownReasonCarryNoSessionEnd(params string[] args) =>
+        Assert.Null(SessionEndNotice.FromArgs(args));
+
+    [Fact]
+    public void CleanKeepsOneLineAndDropsBlankDetail()
+    {
+        Assert.Null(SessionEndNotice.Clean(null));
+        Assert.Null(SessionEndNotice.Clean(" \r\n\t"));
+        Assert.Equal("revoked fake line", SessionEndNotice.Clean("revoked\r\n\u0007fake   line "));
+    }
+
+    [Fact]
+    public void EachReasonHasItsOwnNotice()
+    {
+        var notices = Enum.GetValues<SessionEndReason>()
+            .Select(r => SessionEndNotice.Describe(new SessionEnd(r, "token=abc"))).ToList();
+        Assert.Equal(notices.Count, notices.Distinct().Count());
+        Assert.All(notices, n => Assert.DoesNotContain("abc", n));
+    }
+}
