@@ -113,7 +113,8 @@ public interface IFrequencyLike
     FrequencySuspension? Suspension { get; }
 }
 
-public sealed class PublicFrequency : IFrequencyLike
+/// <summary>The members both frequency rows carry.</summary>
+public abstract class FrequencyRow : IFrequencyLike
 {
     public string Id { get; set; } = "";
     public int Khz { get; set; }
@@ -124,20 +125,15 @@ public sealed class PublicFrequency : IFrequencyLike
     public bool PubliclyListable { get; set; }
     public FrequencyStation? Station { get; set; }
     public FrequencySuspension? Suspension { get; set; }
+}
+
+public sealed class PublicFrequency : FrequencyRow
+{
     public bool IsMember { get; set; }
 }
 
-public sealed class MyFrequency : IFrequencyLike
+public sealed class MyFrequency : FrequencyRow
 {
-    public string Id { get; set; } = "";
-    public int Khz { get; set; }
-    public string Name { get; set; } = "";
-    public string? Label { get; set; }
-    public FrequencyMode Mode { get; set; }
-    public string? OrganizationId { get; set; }
-    public bool PubliclyListable { get; set; }
-    public FrequencyStation? Station { get; set; }
-    public FrequencySuspension? Suspension { get; set; }
     public string? OwnerId { get; set; }
     public MediaNodeStatus MediaNodeStatus { get; set; }
 }

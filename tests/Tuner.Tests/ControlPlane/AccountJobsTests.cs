@@ -1,0 +1,114 @@
+using System.Net;
+using Tuner.Services;
+using Tuner.Services.Api;
+using Xunit;
+
+namespace Tuner.Tests.ControlPlane;
+
+/// <summary>Sign-in, the saved session, log-out and removing the account, against the stand-in.</summary>
+public sealed class AccountJobsTests
+{
+    [Fact]
+    public async Task A_new_address_signs_up_by_emailed_code_and_the_session_is_kept_in_the_settings()
+    {
+        await using var cp = new StandIn();
+        var settings = cp.Settings();
+        var api = cp.Api(settings);
+
+        await api.RequestCodeAsync("pilot@example.org");
+        var code = cp.Plane.LastCode("pilot@example.org")!;
+        var ask = await Assert.ThrowsAsync<FrequencyApiException>(() => api.VerifyCodeAsync("pilot@example.org", code));
+        Assert.Equal("SIGNUP_REQUIRED", ask.Code);
+        var session = await api.VerifyCodeAsync("pilot@example.org", code, "VIPER-2", "Viper Two");
+
+        Assert.Equal("VIPER-2", session.User!.Handle);
+        Assert.Equal("pilot@example.org", settings.Current.Email);
+        Assert.Equal(session.RefreshToken, settings.Current.RefreshToken);
+        Assert.Equal("Viper Two", (await api.GetMeAsync())!.DisplayName);
+    }
+
+    [Fact]
+    public async Task A_saved_session_rotates_at_start_is_dropped_when_refused_and_kept_when_unreachable()
+    {
+        await using var cp = new StandIn();
+        var settings = cp.Settings();
+        await cp.SignedInAsync("crew@example.org", settings);
+        var saved = settings.Current.RefreshToken!;
+
+        // The next start: a new client over the same settings.
+        var restarted = cp.Api(settings);
+        Assert.Equal(RefreshOutcome.Refreshed, await restarted.RefreshAsync());
+        Assert.NotEqual(saved, settings.Current.RefreshToken);
+        Assert.NotNull(await restarted.GetMeAsync());
+
+        // The spent token is refused outright: that session is gone.
+        var stale = cp.Settings();
+        stale.Current.DeviceId = settings.Current.DeviceId;
+        stale.Current.RefreshToken = saved;
+        Assert.Equal(RefreshOutcome.SessionGone, await cp.Api(stale).RefreshAsync());
+        Assert.Null(stale.Current.RefreshToken);
+
+        // A control plane that can't be reached refuses nothing: the credential stays.
+        var offline = cp.Settings($"http://127.0.0.1:{StandIn.ClosedPort()}");
+        offline.Current.RefreshToken = settings.Current.RefreshToken;
+        Assert.Equal(RefreshOutcome.KeepAndRetry, await cp.Api(offline).RefreshAsync());
+        Assert.Equal(settings.Current.RefreshToken, offline.Current.RefreshToken);
+    }
+
+    [Fact]
+    public async Task Log_out_revokes_the_current_session_and_the_settings_forget_it()
+    {
+        await using var cp = new StandIn();
+        var settings = cp.Settings();
+        var api = await cp.SignedInAsync("leaving@example.org", settings);
+        settings.Current.Presets[0] = 121500;
+        var token = settings.Current.RefreshToken;
+
+        // AboutYouWindow's log-out.
+        var current = (await api.GetSessionsAsync())!.Single(s => s.Current);
+        await api.RevokeSessionAsync(current.Id);
+        api.DropSession();
+        settings.Current.ForgetSession();
+        settings.Save();
+
+        Assert.False(api.HasSession);
+        Assert.Null(api.AccessToken);
+        Assert.Null(settings.Current.Email);
+        Assert.All(settings.Current.Presets, p => Assert.Null(p));
+        // The control plane has ended it too.
+        var copy = cp.Settings();
+        copy.Current.DeviceId = settings.Current.DeviceId;
+        copy.Current.RefreshToken = token;
+        Assert.Equal(RefreshOutcome.SessionGone, await cp.Api(copy).RefreshAsync());
+    }
+
+    [Fact]
+    public async Task Remove_my_data_is_refused_while_the_account_owns_a_frequency_then_scheduled_and_a_sign_in_cancels_it()
+    {
+        await using var cp = new StandIn();
+        const string owner = "ops@guard.example"; // seeded: owns Guard on 121.5
+        var settings = cp.Settings();
+        var api = await cp.SignedInAsync(owner, settings);
+
+        await api.RequestDeletionCodeAsync();
+        var code = cp.Plane.LastCode(owner)!;
+        var wrong = await Assert.ThrowsAsync<FrequencyApiException>(() => api.DeleteAccountAsync(code == "000000" ? "111111" : "000000"));
+        Assert.Equal(HttpStatusCode.Unauthorized, wrong.Status);
+        var owns = await Assert.ThrowsAsync<FrequencyApiException>(() => api.DeleteAccountAsync(code));
+        Assert.Equal("OWNS_FREQUENCIES", owns.Code);
+        Assert.Contains((await api.GetMyFrequenciesAsync())!, f => f.OwnerId == api.CurrentUser!.Id);
+
+        cp.Plane.SetOwner("f-121500", null); // handed on in the operators' own tools
+        var schedule = await api.DeleteAccountAsync(code);
+        Assert.Equal(30, schedule!.GraceDays);
+        Assert.True(DateTimeOffset.Parse(schedule.PurgeAfter) > DateTimeOffset.UtcNow.AddDays(29));
+        // RemoveDataWindow wipes this computer.
+        api.DropSession();
+        settings.Delete();
+
+        var back = cp.Api(cp.Settings());
+        await back.RequestCodeAsync(owner);
+        var session = await back.VerifyCodeAsync(owner, cp.Plane.LastCode(owner)!);
+        Assert.True(session.DeletionCancelled);
+    }
+}
