@@ -34,22 +34,14 @@ public sealed class SeedUser
     public string? AvatarColor { get; set; }
 }
 
-public sealed class SeedFrequency
+/// <summary>A frequency row as the directory shows it, plus what only the stand-in knows.</summary>
+public sealed class SeedFrequency : FrequencyRow
 {
-    public string Id { get; set; } = "";
-    public int Khz { get; set; }
-    public string Name { get; set; } = "";
-    public string? Label { get; set; }
-    public FrequencyMode Mode { get; set; }
-    public string? OrganizationId { get; set; }
-    public bool PubliclyListable { get; set; }
     public string? AccessCode { get; set; }
     public string? OwnerEmail { get; set; }
     public List<string> BannedEmails { get; set; } = [];
     public StationLiveStage LiveState { get; set; }
     public MediaNodeStatus MediaNodeStatus { get; set; }
-    public FrequencySuspension? Suspension { get; set; }
-    public FrequencyStation? Station { get; set; }
     public List<NowPlaying> NowPlaying { get; set; } = [];
     public List<SeedChannel> Channels { get; set; } = [];
 }

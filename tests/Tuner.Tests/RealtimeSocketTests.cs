@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using System.Net;
-using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Text;
 using Tuner.Services;
@@ -29,7 +28,7 @@ public class RealtimeSocketTests
     [Fact]
     public async Task DecodesEventsRefreshesOnAuthRefusalResubscribesAndEndsOnSupersede()
     {
-        var port = FreePort();
+        var port = ControlPlane.StandIn.ClosedPort();
         using var server = new HttpListener();
         server.Prefixes.Add($"http://127.0.0.1:{port}/");
         server.Start();
@@ -93,14 +92,5 @@ public class RealtimeSocketTests
         Assert.Equal(1, refreshes);
         Assert.Equal(1, reconnects);
         Assert.Equal([true, false, true, false], connected);
-    }
-
-    private static int FreePort()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
     }
 }
