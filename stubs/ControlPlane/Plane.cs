@@ -1,3 +1,4 @@
+using System.Buffers.Text;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -188,8 +189,7 @@ public sealed class Plane : IDisposable
 
     private static string Random6() => RandomNumberGenerator.GetInt32(0, 1_000_000).ToString("D6");
     private static string RandomId(string prefix) => prefix + Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(8));
-    private static string RandomToken() => Base64Url(RandomNumberGenerator.GetBytes(32));
-    private static string Base64Url(byte[] bytes) => Convert.ToBase64String(bytes).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+    private static string RandomToken() => Base64Url.EncodeToString(RandomNumberGenerator.GetBytes(32));
 
     private static async Task<T?> Body<T>(HttpContext ctx) where T : class
     {
@@ -233,9 +233,9 @@ public sealed class Plane : IDisposable
     /// <summary>A JWT-shaped access token: readable <c>exp</c>, signed with this process's key.</summary>
     private string MintAccess(Session s)
     {
-        var header = Base64Url(Encoding.UTF8.GetBytes("""{"alg":"HS256","typ":"JWT"}"""));
+        var header = Base64Url.EncodeToString(Encoding.UTF8.GetBytes("""{"alg":"HS256","typ":"JWT"}"""));
         var now = DateTimeOffset.UtcNow;
-        var payload = Base64Url(JsonSerializer.SerializeToUtf8Bytes(new
+        var payload = Base64Url.EncodeToString(JsonSerializer.SerializeToUtf8Bytes(new
         {
             sub = s.UserId,
             sid = s.Id,
@@ -243,7 +243,7 @@ public sealed class Plane : IDisposable
             exp = (now + AccessLifetime).ToUnixTimeSeconds(),
             jti = RandomId(""),
         }));
-        return $"{header}.{payload}.{Base64Url(HMACSHA256.HashData(_key, Encoding.ASCII.GetBytes(header + "." + payload)))}";
+        return $"{header}.{payload}.{Base64Url.EncodeToString(HMACSHA256.HashData(_key, Encoding.ASCII.GetBytes(header + "." + payload)))}";
     }
 
     /// <summary>The live session an access token belongs to, or null.</summary>
@@ -252,13 +252,12 @@ public sealed class Plane : IDisposable
         if (string.IsNullOrEmpty(accessToken)) return null;
         var parts = accessToken.Split('.');
         if (parts.Length != 3) return null;
-        var sig = Base64Url(HMACSHA256.HashData(_key, Encoding.ASCII.GetBytes(parts[0] + "." + parts[1])));
+        var sig = Base64Url.EncodeToString(HMACSHA256.HashData(_key, Encoding.ASCII.GetBytes(parts[0] + "." + parts[1])));
         if (!CryptographicOperations.FixedTimeEquals(Encoding.ASCII.GetBytes(sig), Encoding.ASCII.GetBytes(parts[2]))) return null;
         string sid;
         try
         {
-            var b64 = parts[1].Replace('-', '+').Replace('_', '/');
-            using var doc = JsonDocument.Parse(Convert.FromBase64String(b64.PadRight(b64.Length + (4 - b64.Length % 4) % 4, '=')));
+            using var doc = JsonDocument.Parse(Base64Url.DecodeFromChars(parts[1]));
             if (DateTimeOffset.FromUnixTimeSeconds(doc.RootElement.GetProperty("exp").GetInt64()) <= DateTimeOffset.UtcNow) return null;
             sid = doc.RootElement.GetProperty("sid").GetString()!;
         }
