@@ -83,6 +83,7 @@ public partial class MainWindow : Window
         _vm = vm;
         InitializeComponent();
         DataContext = vm;
+        Topmost = vm.Pinned;
 
         // Restore the last dragged-to spot for whichever surface is showing — before the first
         // layout, so there's no visible jump. No saved spot → CenterScreen, and
@@ -406,6 +407,9 @@ public partial class MainWindow : Window
                 break;
             case nameof(TunerViewModel.SecretPromptKhz):
                 SyncSecretPrompt();
+                break;
+            case nameof(TunerViewModel.Pinned):
+                Topmost = _vm.Pinned;
                 break;
         }
     }

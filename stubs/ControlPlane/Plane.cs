@@ -433,14 +433,15 @@ public sealed class Plane : IDisposable
         if (body?.Email is not { } email || !email.Contains('@')) return Error(400, "INVALID_EMAIL", "that is not an email address");
         string userId;
         lock (_gate) userId = UserByEmail(email)?.Id ?? RandomId("u-");
-        // No passkeys are registered here, so no credential is named: the platform finds none.
+        // No passkeys are registered here, so no credential is named: the platform finds none. A
+        // passkey belongs to a domain, not an address, so the relying party is localhost.
         return Results.Json(new
         {
             userId,
             options = new
             {
                 challenge = RandomToken(),
-                rpId = ctx.Request.Host.Host,
+                rpId = "localhost",
                 timeout = 60000,
                 userVerification = "preferred",
                 allowCredentials = Array.Empty<object>(),

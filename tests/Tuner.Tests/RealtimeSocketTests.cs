@@ -11,7 +11,7 @@ namespace Tuner.Tests;
 public class RealtimeSocketTests
 {
     [Fact]
-    public void CloseTextIsRedactedAndBounded()
+    public void CloseText_is_redacted_and_bounded()
     {
         Assert.Equal("", RealtimeSocket.CloseText(null));
         Assert.Equal("", RealtimeSocket.CloseText("   "));
@@ -26,7 +26,7 @@ public class RealtimeSocketTests
     }
 
     [Fact]
-    public async Task DecodesEventsRefreshesOnAuthRefusalResubscribesAndEndsOnSupersede()
+    public async Task Decodes_events_refreshes_on_auth_refusal_resubscribes_and_ends_on_supersede()
     {
         var port = ControlPlane.StandIn.ClosedPort();
         using var server = new HttpListener();

@@ -6,7 +6,7 @@ namespace Tuner.Tests;
 public class SessionEndTests
 {
     [Fact]
-    public void EverySessionEndSurvivesTheRelaunch()
+    public void Every_session_end_survives_the_relaunch()
     {
         foreach (var reason in Enum.GetValues<SessionEndReason>())
         {
@@ -26,11 +26,11 @@ public class SessionEndTests
     [InlineData("--session-ended", "1")]
     [InlineData("--session-ended", "revokedbyuser")]
     [InlineData("--session-ended", "Banned")]
-    public void ArgumentsWithoutAKnownReasonCarryNoSessionEnd(params string[] args) =>
+    public void Arguments_without_a_known_reason_carry_no_session_end(params string[] args) =>
         Assert.Null(SessionEndNotice.FromArgs(args));
 
     [Fact]
-    public void CleanKeepsOneLineAndDropsBlankDetail()
+    public void Clean_keeps_one_line_and_drops_blank_detail()
     {
         Assert.Null(SessionEndNotice.Clean(null));
         Assert.Null(SessionEndNotice.Clean(" \r\n\t"));
@@ -38,7 +38,7 @@ public class SessionEndTests
     }
 
     [Fact]
-    public void EachReasonHasItsOwnNotice()
+    public void Each_reason_has_its_own_notice()
     {
         var notices = Enum.GetValues<SessionEndReason>()
             .Select(r => SessionEndNotice.Describe(new SessionEnd(r, "token=abc"))).ToList();

@@ -6,7 +6,7 @@ namespace Tuner.Tests;
 public class SingleInstanceTests
 {
     [Fact]
-    public void ASecondCopyIsTurnedAwayAndWakesTheFirst()
+    public void A_second_copy_is_turned_away_and_wakes_the_first()
     {
         // The mutex belongs to the thread holding it: the "other copy" runs on a thread of its own.
         var first = SingleInstance.TryAcquire();

@@ -1,4 +1,5 @@
 using System.Net;
+using System.Text.Json;
 using Tuner.Services;
 using Tuner.Services.Api;
 using Xunit;
@@ -25,6 +26,31 @@ public sealed class AccountJobsTests
         Assert.Equal("pilot@example.org", settings.Current.Email);
         Assert.Equal(session.RefreshToken, settings.Current.RefreshToken);
         Assert.Equal("Viper Two", (await api.GetMeAsync())!.DisplayName);
+    }
+
+    [Fact]
+    public async Task Passkey_sign_in_reaches_the_prompt_for_a_domain_and_an_unknown_answer_is_refused()
+    {
+        await using var cp = new StandIn();
+        var settings = cp.Settings();
+        var api = cp.Api(settings);
+
+        // LoginWindow.OnPasskey's steps up to the OS prompt.
+        var (userId, options) = await api.PasskeyLoginOptionsAsync("pilot@example.org");
+        var challenge = PasskeyCeremony.Parse(userId, options);
+        var clientDataJson = PasskeyCeremony.BuildClientDataJson(challenge);
+        var clientData = JsonDocument.Parse(clientDataJson).RootElement;
+        Assert.Equal("localhost", challenge.RpId);
+        Assert.Empty(challenge.AllowCredentialIds);
+        Assert.Equal(challenge.Challenge, clientData.GetProperty("challenge").GetString());
+        Assert.Equal("https://localhost", clientData.GetProperty("origin").GetString());
+
+        // An answer the stand-in doesn't know.
+        var assertion = new PasskeyAssertion([1, 2, 3], [4, 5], [6], null);
+        var response = PasskeyCeremony.BuildAuthenticationResponse(clientDataJson, assertion);
+        var refused = await Assert.ThrowsAsync<FrequencyApiException>(() => api.PasskeyLoginVerifyAsync("pilot@example.org", userId, response));
+        Assert.Equal("WEBAUTHN_FAILED", refused.Code);
+        Assert.Null(settings.Current.RefreshToken);
     }
 
     [Fact]
