@@ -250,6 +250,7 @@ public partial class MainWindow : Window
             // Any failure here leaves the radio without sound, but the rest of the window keeps
             // working, since _audio is null again.
             HlsAudioPlayer.Log($"audio player unavailable: {HlsAudioPlayer.Redact(ex.ToString())}");
+            _audio?.Dispose();
             _audio = null;
         }
     }

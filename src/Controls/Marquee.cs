@@ -178,10 +178,12 @@ public sealed class Marquee : Control
                 _restartQueued = true;
                 // Loaded priority runs after the pending layout work, so ActualWidth should be
                 // known by the time this pass runs.
+                // The guard stays up through that one pass, so a width still at zero gives up
+                // there and waits for SizeChanged instead of queuing again.
                 _ = Dispatcher.BeginInvoke(DispatcherPriority.Loaded, () =>
                 {
-                    _restartQueued = false;
                     Restart();
+                    _restartQueued = false;
                 });
             }
             return;

@@ -658,8 +658,6 @@ public sealed class HlsAudioPlayer : IDisposable
             // lock: Disconnect reads both from another thread, and a source
             // that slipped in after a teardown would play with nothing left
             // to stop it.
-            mintedAt = DateTimeOffset.UtcNow.AddSeconds(
-                Math.Max(ticketLifetime - TicketRenewMarginSeconds, 1));
             var liveSource = source;
             // Token substitution applies only without tickets; with the ticket lane, downloads go
             // out unchanged.

@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Http;
 using Tuner.Core;
@@ -196,12 +197,12 @@ public sealed class HttpFrequencyService : IFrequencyService, IAsyncDisposable
     public Task ReleaseListenTicketAsync(string frequencyId, CancellationToken ct = default)
         => _api.ReleaseListenTicketAsync(frequencyId, ct);
 
-    private readonly Dictionary<int, Station> _byKhz = new();
+    private readonly ConcurrentDictionary<int, Station> _byKhz = new();
     /// <summary>
     /// Covers every known station, visible or not, so realtime events for hidden stations still
     /// resolve.
     /// </summary>
-    private readonly Dictionary<string, int> _khzByFrequencyId = new();
+    private readonly ConcurrentDictionary<string, int> _khzByFrequencyId = new();
     /// <summary>
     /// Default channel id per frequency id.
     /// </summary>
@@ -226,13 +227,13 @@ public sealed class HttpFrequencyService : IFrequencyService, IAsyncDisposable
     /// Consecutive off-air polls per kHz; an entry is removed as soon as the station reports any
     /// other stage.
     /// </summary>
-    private readonly Dictionary<int, int> _missedTransmitPolls = new();
+    private readonly ConcurrentDictionary<int, int> _missedTransmitPolls = new();
 
     /// <summary>
     /// Every known station, visible or not (<c>_byKhz</c> is the filtered
     /// VISIBLE view). Always in step with <see cref="_khzByFrequencyId"/>.
     /// </summary>
-    private readonly Dictionary<int, Station> _allByKhz = new();
+    private readonly ConcurrentDictionary<int, Station> _allByKhz = new();
 
     private NetworkStatus _connectionStatus = NetworkStatus.Connecting;
 
@@ -549,7 +550,7 @@ public sealed class HttpFrequencyService : IFrequencyService, IAsyncDisposable
             // Any stage other than OffAir resets the count. On the initial pass an off-air station
             // starts at PollsBeforeDrop so it is hidden straight away; later polls add one per
             // consecutive off-air read. Stations with no row this poll keep their count unchanged.
-            if (station.LiveState != Tuner.Models.StationLiveStage.OffAir) _missedTransmitPolls.Remove(row.Khz);
+            if (station.LiveState != Tuner.Models.StationLiveStage.OffAir) _missedTransmitPolls.TryRemove(row.Khz, out _);
             else if (initial) _missedTransmitPolls[row.Khz] = PollsBeforeDrop;
             else _missedTransmitPolls[row.Khz] = _missedTransmitPolls.GetValueOrDefault(row.Khz) + 1;
         }
@@ -1054,7 +1055,8 @@ public sealed class HttpFrequencyService : IFrequencyService, IAsyncDisposable
                 status = detail?.MediaNodeStatus.ToWire();
             }
 
-            if (status is "running" or "starting" && _khzByFrequencyId.TryGetValue(tunedId, out var khz))
+            // A tune or stop during the read has the last word.
+            if (status is "running" or "starting" && _tunedFrequencyId == tunedId && _khzByFrequencyId.TryGetValue(tunedId, out var khz))
             {
                 HlsAudioPlayer.Log($"realtime reconnect: tuned station is {status} — re-tuning to catch the missed edge");
                 await TuneAsync(khz, TuneIntent.Automatic);

@@ -33,6 +33,8 @@ public sealed class UpdateCoordinator
     private readonly DispatcherTimer _pollTimer;
     private UpdateService? _update;
     private bool _checking;
+    /// <summary>The service whose deploy signal <see cref="Start"/> subscribed to; Stop unsubscribes.</summary>
+    private IFrequencyService? _deploySource;
     /// <summary>
     /// MinValue lets the first non-forced check pass the gap.
     /// </summary>
@@ -115,12 +117,18 @@ public sealed class UpdateCoordinator
     {
         // Deploy signals use non-forced checks, so they share the 60-second gap.
         service.ServerDeployed += OnServerDeployed;
+        _deploySource = service;
         _pollTimer.Start();
         // Forced, so it runs even when the startup check finished seconds earlier.
         _ = CheckAsync(true);
     }
 
-    public void Stop() => _pollTimer.Stop();
+    public void Stop()
+    {
+        _pollTimer.Stop();
+        if (_deploySource is not null) _deploySource.ServerDeployed -= OnServerDeployed;
+        _deploySource = null;
+    }
 
     private void OnServerDeployed(object? sender, EventArgs e) => _ = CheckAsync(false);
 

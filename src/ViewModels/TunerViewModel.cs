@@ -113,9 +113,9 @@ public sealed partial class TunerViewModel : CommunityToolkit.Mvvm.ComponentMode
         _saveTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(400) };
         _saveTimer.Tick += (_, _) => { _saveTimer.Stop(); PersistNow(); };
         _service.StatusChanged += (_, st) => Network = st;
-        _service.NowPlayingChanged += (_, u) => ApplyNowPlaying(u);
         // Service events are marshalled to the UI dispatcher before the bound collection is
         // touched.
+        _service.NowPlayingChanged += (_, u) => _ = _ui.InvokeAsync(() => ApplyNowPlaying(u));
         _service.StationsChanged += (_, _) => _ = _ui.InvokeAsync(SyncStationsFromService);
         // Later favorites changes never trigger migration, which happens at startup only.
         _service.FavoritesChanged += (_, _) => _ = _ui.InvokeAsync(() => SyncAccountFavoritesAsync(false));
@@ -359,11 +359,12 @@ public sealed partial class TunerViewModel : CommunityToolkit.Mvvm.ComponentMode
         // tick.
         int maxHop = Math.Max(Plan.StepKhz * 6, (int)Math.Round(Span / 60.0 / Plan.StepKhz) * Plan.StepKhz);
         Station? next = null;
+        double nearest = double.MaxValue;
         foreach (var s in Browsable)
         {
             double d = Plan.WrapDelta(s.Khz - Freq) * dir;
-            // Takes the first Browsable station within one hop.
-            if (d > 0 && d <= maxHop) { next = s; break; }
+            // Takes the nearest Browsable station ahead within one hop.
+            if (d > 0 && d <= maxHop && d < nearest) { next = s; nearest = d; }
         }
 
         if (next is not null)

@@ -30,7 +30,7 @@ public partial class RemoveDataWindow : Window
     /// </summary>
     private bool _codeSent;
 
-    /// <summary>True once the data has been erased — the caller then signs out.</summary>
+    /// <summary>True once the server has accepted the erasure — the caller then signs out.</summary>
     public bool Removed { get; private set; }
 
     /// <summary>Where the user manages frequencies and subscriptions.</summary>
@@ -130,10 +130,10 @@ public partial class RemoveDataWindow : Window
             // This is set straight after acceptance, before the wipe, so the gate stays up even if
             // the wipe or the receipt throws.
             accepted = true;
+            Removed = true;
             // The schedule may be null. The log then shows empty values.
             HlsAudioPlayer.Log($"remove data: accepted; purgeAfter={schedule?.PurgeAfter} grace={schedule?.GraceDays}d");
             WipeLocal();
-            Removed = true;
             ShowReceipt(schedule);
         }
         catch (FrequencyApiException fx) when (fx.Code == "OWNS_FREQUENCIES")
@@ -179,7 +179,7 @@ public partial class RemoveDataWindow : Window
             CancelBtn.IsEnabled = true;
             PrimaryBtn.IsEnabled = true;
             ResendBtn.IsEnabled = true;
-            Status("Can't reach RenveVo. Nothing was removed. Try again shortly.", error: true);
+            Status(accepted ? "RenveVo scheduled the erasure, but this computer's copy couldn't all be deleted." : "Can't reach RenveVo. Nothing was removed. Try again shortly.", error: true);
             HlsAudioPlayer.Log($"remove data: delete failed: {ex.Message}");
         }
         finally

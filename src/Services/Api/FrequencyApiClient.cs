@@ -356,6 +356,12 @@ public sealed class FrequencyApiClient : IDisposable
             }
             using (res)
             {
+                // A sign-in that stored a new session while the POST was out owns the credential
+                // now; this answer belongs to the old session and is neither stored nor acted on.
+                if (Interlocked.Read(ref _sessionEpoch) != epochBefore)
+                {
+                    return _accessToken is null ? RefreshOutcome.SessionGone : RefreshOutcome.Refreshed;
+                }
                 if (!res.IsSuccessStatusCode)
                 {
                     var (code, message) = await ReadErrorAsync(res, ct);

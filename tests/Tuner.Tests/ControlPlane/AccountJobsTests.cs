@@ -1,5 +1,8 @@
 using System.Net;
 using System.Text.Json;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Logging;
 using Tuner.Services;
 using Tuner.Services.Api;
 using Xunit;
@@ -79,6 +82,38 @@ public sealed class AccountJobsTests
         offline.Current.RefreshToken = settings.Current.RefreshToken;
         Assert.Equal(RefreshOutcome.KeepAndRetry, await cp.Api(offline).RefreshAsync());
         Assert.Equal(settings.Current.RefreshToken, offline.Current.RefreshToken);
+    }
+
+    [Fact]
+    public async Task A_rotation_still_in_flight_when_a_sign_in_lands_leaves_the_new_session_in_place()
+    {
+        // A control plane that answers the old session's rotation only after the new sign-in.
+        var arrived = new TaskCompletionSource();
+        var release = new TaskCompletionSource();
+        var builder = WebApplication.CreateBuilder();
+        builder.Logging.ClearProviders();
+        await using var plane = builder.Build();
+        plane.Urls.Add("http://127.0.0.1:0");
+        plane.MapPost("/auth/refresh", async () =>
+        {
+            arrived.SetResult();
+            await release.Task;
+            return Results.Json(new { accessToken = "old-access", refreshToken = "old-next" });
+        });
+        plane.MapPost("/auth/verify-code", () => Results.Json(new { accessToken = "new-access", refreshToken = "new-refresh" }));
+        await plane.StartAsync();
+        await using var cp = new StandIn();
+        var settings = cp.Settings(plane.Urls.Single());
+        settings.Current.RefreshToken = "old-refresh";
+        var api = cp.Api(settings);
+
+        var rotation = api.RefreshAsync();
+        await arrived.Task.WaitAsync(StandIn.Patience);
+        await api.VerifyCodeAsync("crew@example.org", "123456");
+        release.SetResult();
+
+        Assert.Equal(RefreshOutcome.Refreshed, await rotation);
+        Assert.Equal(("new-access", "new-refresh"), (api.AccessToken, settings.Current.RefreshToken));
     }
 
     [Fact]

@@ -33,6 +33,21 @@ public sealed class StationJobsTests
     }
 
     [Fact]
+    public async Task The_dial_can_be_read_while_the_directory_is_rebuilt_on_another_thread()
+    {
+        await using var cp = new StandIn();
+        var radio = cp.Radio(await cp.SignedInAsync("sweep@example.org"));
+        await radio.GetStationsAsync();
+
+        // The sweep rebuilds on a pool thread while the window reads the dial.
+        using var done = new CancellationTokenSource();
+        var reader = Task.Run(() => { while (!done.IsCancellationRequested) Assert.NotNull(radio.CurrentStations); });
+        for (var i = 0; i < 40 && !reader.IsCompleted; i++) await radio.GetStationsAsync();
+        done.Cancel();
+        await reader;
+    }
+
+    [Fact]
     public async Task Tuning_joins_the_station_and_hands_on_its_media_handle_and_empty_air_hands_on_none()
     {
         await using var cp = new StandIn();
