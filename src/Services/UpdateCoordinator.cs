@@ -5,7 +5,7 @@ using Tuner.Services.Api;
 namespace Tuner.Services;
 
 /// <summary>
-/// Owns the native client's auto-update policy (plan §8): how it relates the server's
+/// Owns the native client's auto-update policy: how it relates the server's
 /// declared versions to a Velopack check of the self-hosted feed. Mandatory below the
 /// declared breaking-change floor, optional at/above. Listens for the server-published
 /// version signal on the control-plane socket (plus a slow poll as the offline fallback).
@@ -184,7 +184,7 @@ public sealed class UpdateCoordinator
             var action = Decide(UpdateService.CurrentVersion, policy.MinVersion, newer);
             if (action == UpdateAction.None)
             {
-                // Observe-only: the feed has nothing to install. Log it; block nothing (plan §8).
+                // Observe-only: the feed has nothing to install. Log it; block nothing.
                 if (IsBelowFloor(policy.MinVersion))
                     HlsAudioPlayer.Log($"update: below minVersion {policy.MinVersion} " +
                         $"(running {UpdateService.CurrentVersion}) but the feed has nothing newer");

@@ -3,14 +3,14 @@ using Velopack;
 namespace Tuner.Services;
 
 /// <summary>
-/// Velopack wrapper for the native client updater (plan §8): check, stage in advance,
+/// Velopack wrapper for the native client updater: check, stage in advance,
 /// then apply either with a restart or when the app exits. The old version keeps
 /// serving when an update fails and the next session re-checks.
 /// </summary>
 public sealed class UpdateService
 {
     /// <summary>Last argument passed when the fresh build relaunches after an
-    /// update apply (plan §8).</summary>
+    /// update apply.</summary>
     public const string RelaunchedArg = "--relaunched";
 
     /// <summary>
@@ -105,7 +105,7 @@ public sealed class UpdateService
     }
 
     /// <summary>Quit-then-apply: the staged package is applied once this process exits,
-    /// without a relaunch. Safe only after audio/teardown is done (plan §8 — the caller's
+    /// without a relaunch. Safe only after audio/teardown is done (the caller's
     /// apply sequence owns that ordering). No-op if nothing is staged.</summary>
     public void ApplyOnExit()
     {
