@@ -50,7 +50,7 @@ public partial class MainWindow : Window
     TextBlock? _sleepMinutes;
 
     readonly TunerViewModel _vm;
-    readonly ToggleButton?[] _presetButtons = new ToggleButton[6];
+    readonly ToggleButton?[] _presetButtons = new ToggleButton[FavoritesPolicy.TunerSlots];
 
     /// <summary>
     /// A press held this long saves the preset; anything shorter recalls it.
@@ -659,7 +659,7 @@ public partial class MainWindow : Window
     void BuildPresets()
     {
         // The six slots match both the array size and the six columns of PresetRow.
-        for (var slot = 0; slot < 6; slot++)
+        for (var slot = 0; slot < FavoritesPolicy.TunerSlots; slot++)
         {
             var number = new SpacedText
             {
@@ -697,7 +697,7 @@ public partial class MainWindow : Window
             {
                 Style = (Style)FindResource("CreamToggleStyle"),
                 Content = cellStack,
-                Margin = new Thickness(slot == 0 ? 0 : 3.5, 0, slot == 5 ? 0 : 3.5, 0),
+                Margin = new Thickness(slot == 0 ? 0 : 3.5, 0, slot == FavoritesPolicy.TunerSlots - 1 ? 0 : 3.5, 0),
                 Tag = new PresetVisuals(freq, lamp),
             };
 
@@ -750,7 +750,7 @@ public partial class MainWindow : Window
 
     void UpdatePresetStates()
     {
-        for (var i = 0; i < 6; i++)
+        for (var i = 0; i < FavoritesPolicy.TunerSlots; i++)
         {
             if (_presetButtons[i] is not { } b) continue;
             // Presets must hold at least six entries; a null entry means an empty slot, shown as

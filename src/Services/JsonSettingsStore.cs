@@ -33,8 +33,8 @@ public sealed class JsonSettingsStore : ISettingsStore
         // The file can hold "Presets": null or a different length, which overrides the
         // initializer. Both cases are normalized to six empty slots here.
         Current = loaded ?? new TunerSettings();
-        Current.Presets ??= new int?[6];
-        if (Current.Presets.Length != 6) Current.Presets = new int?[6];
+        Current.Presets ??= new int?[FavoritesPolicy.TunerSlots];
+        if (Current.Presets.Length != FavoritesPolicy.TunerSlots) Current.Presets = new int?[FavoritesPolicy.TunerSlots];
         if (string.IsNullOrEmpty(Current.DeviceId))
         {
             // Format "N" gives 32 hex digits with no hyphens. The id only reaches disk on the next

@@ -13,7 +13,7 @@ public sealed class TunerSettings
     /// </summary>
     public int Freq { get; set; } = 121500;
     public int Vol { get; set; } = 70;
-    public int?[] Presets { get; set; } = new int?[6];
+    public int?[] Presets { get; set; } = new int?[FavoritesPolicy.TunerSlots];
     public int? LastStationKhz { get; set; }
     public bool Mini { get; set; }
     public bool Pinned { get; set; }
@@ -65,7 +65,7 @@ public sealed class TunerSettings
         RefreshToken = null;
         Email = null;
         // Six slots, the length JsonSettingsStore enforces on load.
-        Presets = new int?[6];
+        Presets = new int?[FavoritesPolicy.TunerSlots];
         LastStationKhz = null;
     }
 

@@ -69,7 +69,7 @@ public sealed partial class TunerViewModel : CommunityToolkit.Mvvm.ComponentMode
     public string UpdateTooltip => StagedVersion is { Length: > 0 } v
         ? $"NEW VERSION {v} — INSTALL NOW"
         : "UPDATE READY — INSTALL NOW";
-    public int?[] Presets { get; private set; } = new int?[6];
+    public int?[] Presets { get; private set; } = new int?[FavoritesPolicy.TunerSlots];
 
     private readonly IFrequencyService _service;
     private readonly ISettingsStore _settings;
@@ -102,7 +102,7 @@ public sealed partial class TunerViewModel : CommunityToolkit.Mvvm.ComponentMode
         _lastStationKhz = s.LastStationKhz;
         // Saved presets are used only when exactly six are stored. Otherwise all six slots start
         // empty.
-        Presets = s.Presets is { Length: 6 } p ? p : new int?[6];
+        Presets = s.Presets is { Length: FavoritesPolicy.TunerSlots } p ? p : new int?[FavoritesPolicy.TunerSlots];
 
         _scanTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(80) };
         _scanTimer.Tick += (_, _) => TickScan();
@@ -386,7 +386,7 @@ public sealed partial class TunerViewModel : CommunityToolkit.Mvvm.ComponentMode
 
     public void RecallPreset(int slot)
     {
-        if (slot is < 0 or > 5) return;
+        if (slot is < 0 or >= FavoritesPolicy.TunerSlots) return;
         if (Presets[slot] is not int k) return;
         // A favorite outside the public plan is re-probed with the server rather than
         // tuned directly; the needle only moves once the probe answers.
@@ -411,7 +411,7 @@ public sealed partial class TunerViewModel : CommunityToolkit.Mvvm.ComponentMode
 
     public void SavePreset(int slot)
     {
-        if (slot is < 0 or > 5) return;   // six slots
+        if (slot is < 0 or >= FavoritesPolicy.TunerSlots) return;
         if (_accountFavorites)
         {
             var st = Current;
