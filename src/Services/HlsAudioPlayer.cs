@@ -205,7 +205,7 @@ public sealed class HlsAudioPlayer : IDisposable
 
         // Only Playing, Buffering and Opening move the state. Paused and None leave it as it is,
         // so teardown and retry set Static themselves.
-        _player!.PlaybackSession.PlaybackStateChanged += (session, _) =>
+        _player.PlaybackSession.PlaybackStateChanged += (session, _) =>
         {
             var playbackState = session.PlaybackState;
             Log($"playback state: {playbackState}");
@@ -216,7 +216,7 @@ public sealed class HlsAudioPlayer : IDisposable
                 SetState(AudioState.Connecting);
         };
 
-        _player!.MediaFailed += (_, e) =>
+        _player.MediaFailed += (_, e) =>
         {
             Log(Redact($"media failed: {e.Error} {e.ErrorMessage}"));
             SetState(AudioState.Error);
@@ -419,13 +419,13 @@ public sealed class HlsAudioPlayer : IDisposable
         SetHealth(StreamHealth.Unknown);
 
         string? ticket = null;
-        var mintedAt = DateTimeOffset.MinValue;
+        var renewAt = DateTimeOffset.MinValue;
         int ticketLifetime = 0;
         int openFailures = 0;
-        bool handedOver = false;
+        bool takeoverRequested = false;
         DateTimeOffset? deniedSince = null;
-        bool takeoverDenied = false;
-        bool takeoverProbeLogged = false;
+        bool takeoverSpent = false;
+        bool takeoverRefusalLogged = false;
         bool ticketHeld = false;
 
         while (!ct.IsCancellationRequested)
@@ -460,22 +460,21 @@ public sealed class HlsAudioPlayer : IDisposable
                 Log("token refresh before open failed: " + ex.Message);
             }
 
-            // mintedAt holds the renewal deadline, not the mint time. A ticket is minted when none
-            // is held or when that deadline has passed.
-            if (useMint && (ticket == null || DateTimeOffset.UtcNow >= mintedAt))
+            // A ticket is minted when none is held or when its renewal deadline has passed.
+            if (useMint && (ticket == null || DateTimeOffset.UtcNow >= renewAt))
             {
                 // The takeover request is used once. Only a TakeOver decision sets it again.
-                bool conflict = handedOver;
-                handedOver = false;
+                bool takeover = takeoverRequested;
+                takeoverRequested = false;
                 try
                 {
                     (ticket, ticketLifetime, StreamHealth ticketHealth) =
-                        await _mintTicket!(handle.FrequencyId, conflict, ct);
+                        await _mintTicket!(handle.FrequencyId, takeover, ct);
                     SetHealth(ticketHealth);
-                    if (conflict) Log("listen ticket minted by TAKEOVER — the stream moved here");
+                    if (takeover) Log("listen ticket minted by TAKEOVER — the stream moved here");
                     // Renewal comes 15 seconds before expiry, with a floor of 1 second. A 60s
                     // ticket renews after 45s, and a 10s ticket after 1s.
-                    mintedAt = DateTimeOffset.UtcNow.AddSeconds(
+                    renewAt = DateTimeOffset.UtcNow.AddSeconds(
                         Math.Max(ticketLifetime - TicketRenewMarginSeconds, 1));
                     // Recorded under the lock because Disconnect, Dispose and the off-air path
                     // take it from other threads.
@@ -520,7 +519,7 @@ public sealed class HlsAudioPlayer : IDisposable
                             deniedSince ??= DateTimeOffset.UtcNow;
                             var response = ListenFailurePolicy.ClassifyConflict(
                                 _seatsAvailable?.Invoke() ?? false, handle.Deliberate,
-                                takeoverDenied, ticketHeld,
+                                takeoverSpent, ticketHeld,
                                 DateTimeOffset.UtcNow - deniedSince.Value);
                             switch (response)
                             {
@@ -533,8 +532,8 @@ public sealed class HlsAudioPlayer : IDisposable
                                     // Set before the takeover mint is tried. If that mint also
                                     // meets a conflict, the next classification knows a takeover
                                     // was already asked for.
-                                    takeoverDenied = true;
-                                    handedOver = true;
+                                    takeoverSpent = true;
+                                    takeoverRequested = true;
                                     // Clearing the ticket forces a mint at the top of the loop.
                                     // continue skips the delay, so the takeover request goes out
                                     // at once.
@@ -543,12 +542,12 @@ public sealed class HlsAudioPlayer : IDisposable
                                 case ConflictResponse.WaitForLease:
                                     // The refused-takeover message is logged only once per
                                     // session.
-                                    if (takeoverDenied && !takeoverProbeLogged)
+                                    if (takeoverSpent && !takeoverRefusalLogged)
                                     {
-                                        takeoverProbeLogged = true;
+                                        takeoverRefusalLogged = true;
                                         Log("takeover refused; waiting to see whether the holder's lease lapses");
                                     }
-                                    else if (!takeoverDenied)
+                                    else if (!takeoverSpent)
                                     {
                                         Log("stream held by another install; waiting for its lease to lapse");
                                     }
@@ -559,7 +558,7 @@ public sealed class HlsAudioPlayer : IDisposable
                                         return;
                                     continue;
                                 default:
-                                    Log(takeoverDenied
+                                    Log(takeoverSpent
                                         ? "takeover refused; the stream is held by a live session the lease cannot move"
                                         : "the stream is still held after its lease should have lapsed; stopping");
                                     // This state shows the PLAYING ELSEWHERE readout through
@@ -658,16 +657,15 @@ public sealed class HlsAudioPlayer : IDisposable
             // lock: Disconnect reads both from another thread, and a source
             // that slipped in after a teardown would play with nothing left
             // to stop it.
-            var liveSource = source;
             // Token substitution applies only without tickets; with the ticket lane, downloads go
             // out unchanged.
             if (!useMint)
-                liveSource.DownloadRequested += (_, args) =>
+                source.DownloadRequested += (_, args) =>
                     args.Result.ResourceUri = WithCurrentToken(args.ResourceUri);
             // Any completed download resets the run, so the five failures must come in a row.
-            liveSource.DownloadCompleted += (_, _) =>
+            source.DownloadCompleted += (_, _) =>
                 Interlocked.Exchange(ref segmentFailureRun, 0);
-            liveSource.DownloadFailed += (_, args) =>
+            source.DownloadFailed += (_, args) =>
             {
                 Log(Redact($"download failed: {args.ResourceType} {args.ExtendedError?.Message}"));
                 // A manifest failure ends the attempt at once. Segment and key
@@ -689,11 +687,11 @@ public sealed class HlsAudioPlayer : IDisposable
                 // disposes the source itself.
                 if (ct.IsCancellationRequested)
                 {
-                    SafeDispose(liveSource);
+                    SafeDispose(source);
                     break;
                 }
-                _ams = liveSource;
-                var mediaSource = MediaSource.CreateFromAdaptiveMediaSource(liveSource);
+                _ams = source;
+                var mediaSource = MediaSource.CreateFromAdaptiveMediaSource(source);
                 _source = mediaSource;
                 var item = new MediaPlaybackItem(mediaSource);
 
@@ -714,7 +712,7 @@ public sealed class HlsAudioPlayer : IDisposable
 
                 // Attached for this attempt only and removed in the finally block. The
                 // constructor's handler separately moves the state to Error.
-                _player!.MediaFailed += OnMediaFailed;
+                _player.MediaFailed += OnMediaFailed;
                 _player.Source = item;
                 _player.Play();
             }
@@ -733,7 +731,7 @@ public sealed class HlsAudioPlayer : IDisposable
             }
             finally
             {
-                _player!.MediaFailed -= OnMediaFailed;
+                _player.MediaFailed -= OnMediaFailed;
             }
 
             lock (_gate)
@@ -798,12 +796,12 @@ public sealed class HlsAudioPlayer : IDisposable
     /// Replaces the value of any <c>ticket</c> or <c>token</c> query parameter so
     /// a credential never reaches the log.
     /// </summary>
-    public static string? Redact(string? url)
+    public static string? Redact(string? text)
     {
-        if (string.IsNullOrEmpty(url)) return url;
+        if (string.IsNullOrEmpty(text)) return text;
         // The parameter name keeps any prefix: "?ticket=abc&x=1" becomes "?ticket=***&x=1", and
         // "access_token=xyz" becomes "access_token=***".
-        return Regex.Replace(url, @"([\w-]*(?:ticket|token))=[^&\s]*", "$1=***", RegexOptions.IgnoreCase);
+        return Regex.Replace(text, @"([\w-]*(?:ticket|token))=[^&\s]*", "$1=***", RegexOptions.IgnoreCase);
     }
 
     /// <summary>

@@ -62,7 +62,7 @@ public sealed class HttpFrequencyService : IFrequencyService, IAsyncDisposable
         {
             // A service fault relabels an otherwise healthy or connecting state;
             // being offline still wins.
-            var shown = _serviceFault && value is NetworkStatus.Connecting or NetworkStatus.Online
+            var shown = HasServiceFault && value is NetworkStatus.Connecting or NetworkStatus.Online
                 ? NetworkStatus.Disrupted
                 : value;
             _connectionStatus = value;
@@ -72,7 +72,7 @@ public sealed class HttpFrequencyService : IFrequencyService, IAsyncDisposable
         }
     }
 
-    private bool _serviceFault => _audioFault || _realtimeFault;
+    private bool HasServiceFault => _audioFault || _realtimeFault;
 
     public void ReportServiceFault(bool faulted)
     {
@@ -408,15 +408,15 @@ public sealed class HttpFrequencyService : IFrequencyService, IAsyncDisposable
 
         try
         {
-            var b = (await _api.GetPlatformConfigAsync(ct))?.Bands.Broadcast;
-            if (b is null) return;
+            var band = (await _api.GetPlatformConfigAsync(ct))?.Bands.Broadcast;
+            if (band is null) return;
 
             ServerBandPlan = Tuner.Core.BandPlan.FromServer(
-                b.MinKhz, b.MaxKhz,
-                b.GridStepKhz,
-                b.DialResolutionKhz,
-                b.AllocationWindowMinKhz, b.AllocationWindowMaxKhz,
-                b.Circular);
+                band.MinKhz, band.MaxKhz,
+                band.GridStepKhz,
+                band.DialResolutionKhz,
+                band.AllocationWindowMinKhz, band.AllocationWindowMaxKhz,
+                band.Circular);
         }
         catch
         {
@@ -588,8 +588,8 @@ public sealed class HttpFrequencyService : IFrequencyService, IAsyncDisposable
             // least PollsBeforeDrop polls; the tuned station is always kept. Example: off-air at
             // the initial load sets its count to 2 and hides it at once; a station live at load
             // then off-air goes 1 (still shown), then 2 (hidden).
-            var listable = _hasLiveStages && _missedTransmitPolls.GetValueOrDefault(khz) >= PollsBeforeDrop;
-            if (isTuned || !listable)
+            var hidden = _hasLiveStages && _missedTransmitPolls.GetValueOrDefault(khz) >= PollsBeforeDrop;
+            if (isTuned || !hidden)
                 _byKhz[khz] = station;
         }
     }

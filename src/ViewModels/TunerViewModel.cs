@@ -227,11 +227,11 @@ public sealed partial class TunerViewModel : CommunityToolkit.Mvvm.ComponentMode
 
     private void RecomputeBandMetrics()
     {
-        int edgeMedian = Plan.LengthKhz;
+        int planLength = Plan.LengthKhz;
         var gaps = new List<int>();
         // Starting at the plan length means _minGap stays at the plan length when there are fewer
         // than two stations.
-        int min = edgeMedian;
+        int min = planLength;
         for (int i = 1; i < Stations.Count; i++)
         {
             int g = Stations[i].Khz - Stations[i - 1].Khz;
@@ -241,11 +241,11 @@ public sealed partial class TunerViewModel : CommunityToolkit.Mvvm.ComponentMode
         gaps.Sort();
         // With an even gap count this takes the upper of the two middle gaps. With fewer than two
         // stations it falls back to the plan length.
-        int median = gaps.Count > 0 ? gaps[gaps.Count / 2] : edgeMedian;
+        int median = gaps.Count > 0 ? gaps[gaps.Count / 2] : planLength;
         _minGap = min;
         // Span is eight median gaps, capped at the plan length and floored at 32 steps. Example:
         // step 25, length 10000, median 200 gives max(800, min(10000, 1600)) = 1600.
-        _span = Math.Max(Plan.StepKhz * 32, Math.Min(edgeMedian, median * 8));
+        _span = Math.Max(Plan.StepKhz * 32, Math.Min(planLength, median * 8));
         OnPropertyChanged(nameof(Span));
     }
 
@@ -253,20 +253,20 @@ public sealed partial class TunerViewModel : CommunityToolkit.Mvvm.ComponentMode
     private void Derive()
     {
         Station? best = null;
-        double bd = double.MaxValue;
+        double bestDistance = double.MaxValue;
         foreach (var s in Stations)
         {
             double d = Math.Abs(Plan.WrapDelta(s.Khz - Freq));
-            if (d < bd) { bd = d; best = s; }
+            if (d < bestDistance) { bestDistance = d; best = s; }
         }
         // Capture tolerance is the smaller of half a grid step (at least 50 kHz) and half the
         // closest station gap, so neighbouring stations' windows never overlap. Example: step 25,
         // min gap 200 gives min(50, 100) = 50 kHz. A zero gap from duplicate frequencies falls
         // back to 100, giving 50.
         double tol = Math.Min(Math.Max(50, Plan.StepKhz / 2.0), (_minGap > 0 ? _minGap : 100) / 2.0);
-        bool onAir = best is not null && bd <= tol;
+        bool onAir = best is not null && bestDistance <= tol;
         Current = onAir ? best : null;
-        Signal = onAir ? 1 : Math.Max(0, 1 - bd / 300.0) * 0.7;
+        Signal = onAir ? 1 : Math.Max(0, 1 - bestDistance / 300.0) * 0.7;
     }
 
     // ----------------------------------------------------------------- tuning
@@ -313,12 +313,12 @@ public sealed partial class TunerViewModel : CommunityToolkit.Mvvm.ComponentMode
     public void Seek(int direction)
     {
         int cur = Current?.Khz ?? Freq;
-        Station? next = null; double bd = double.MaxValue;
+        Station? next = null; double bestDistance = double.MaxValue;
         foreach (var s in Browsable)
         {
             double d = Plan.WrapDelta(s.Khz - cur) * direction;
             // d > 1 skips the current station and anything within 1 kHz of it.
-            if (d > 1 && d < bd) { bd = d; next = s; }
+            if (d > 1 && d < bestDistance) { bestDistance = d; next = s; }
         }
         // Nothing ahead wraps to the lowest station going up, or the highest going down.
         next ??= direction > 0 ? Browsable.MinBy(s => s.Khz) : Browsable.MaxBy(s => s.Khz);
@@ -376,11 +376,11 @@ public sealed partial class TunerViewModel : CommunityToolkit.Mvvm.ComponentMode
         }
         else
         {
-            int nf = Freq + maxHop * dir;
+            int nextKhz = Freq + maxHop * dir;
             // Past an edge the sweep jumps to the opposite edge. MaxKhz itself is never used as a
             // position.
-            if (!Plan.InBand(nf)) nf = dir > 0 ? Plan.MinKhz : (Plan.MaxKhz - 1);
-            SetFreq(nf, fromScan: true);   // empty patch of sky — sweep on, no pause
+            if (!Plan.InBand(nextKhz)) nextKhz = dir > 0 ? Plan.MinKhz : (Plan.MaxKhz - 1);
+            SetFreq(nextKhz, fromScan: true);   // empty patch of sky — sweep on, no pause
         }
     }
 
@@ -478,10 +478,10 @@ public sealed partial class TunerViewModel : CommunityToolkit.Mvvm.ComponentMode
     public void KeyEnter()
     {
         if (double.TryParse(Entry, System.Globalization.NumberStyles.Float,
-                System.Globalization.CultureInfo.InvariantCulture, out double v))
+                System.Globalization.CultureInfo.InvariantCulture, out double mhz))
         {
             // Entry is read in MHz. For example, "121.5" gives 121500 kHz.
-            int khz = (int)Math.Round(v * 1000);
+            int khz = (int)Math.Round(mhz * 1000);
             if (Plan.InBand(khz))
             {
                 SetFreq(khz);                     // exact tune — no snap to station spacing
