@@ -1,8 +1,3 @@
-using System.Net.Http;
-using System.Text.Json;
-using System.Windows.Threading;
-using Tuner.Services;
-
 namespace Tuner.Services;
 
 /// <summary>

@@ -535,7 +535,7 @@ public sealed class FrequencyApiClient : IDisposable
 
     /// <summary>Direct entry tuning by number, with an optional access code.</summary>
     public Task<Frequency?> TuneByNumberAsync(int khz, string? accessCode = null, CancellationToken ct = default) =>
-        PostAsync<Frequency>("frequencies/tune-by-number", accessCode is null ? (object)new { khz } : new { khz, accessCode }, ct);
+        PostAsync<Frequency>("frequencies/tune-by-number", accessCode is null ? new { khz } : new { khz, accessCode }, ct);
 
     /// <summary>POST /frequencies/{id}/tune.</summary>
     public Task<TuneResult?> TuneAsync(string frequencyId, CancellationToken ct = default) =>
