@@ -51,7 +51,7 @@ public partial class App : Application
 
         // Registered before anything else so a later instance's activation reaches this process.
         Instance?.ListenForActivation(() =>
-            Dispatcher.BeginInvoke((Action)BringExistingWindowToFront));
+            Dispatcher.BeginInvoke(BringExistingWindowToFront));
 
         AssetLibrary.ApplySkin(Resources);
 
@@ -255,12 +255,12 @@ public partial class App : Application
         QuiesceService();
         try
         {
-            var process = Environment.ProcessPath;
-            if (process is not null)
+            var exePath = Environment.ProcessPath;
+            if (exePath is not null)
             {
-                var start = new System.Diagnostics.ProcessStartInfo(process) { UseShellExecute = false };
-                foreach (var a in successorArgs ?? [])
-                    start.ArgumentList.Add(a);
+                var start = new System.Diagnostics.ProcessStartInfo(exePath) { UseShellExecute = false };
+                foreach (var arg in successorArgs ?? [])
+                    start.ArgumentList.Add(arg);
                 System.Diagnostics.Process.Start(start);
             }
         }

@@ -272,9 +272,9 @@ public partial class MainWindow : Window
         _sessionOver = true;
 
         // Our own logout or erasure already runs the sign-in handover — don't restart here too.
-        var offPath = App.ErasureInFlight || end.Reason == SessionEndReason.AccountDeleted;
-        var handedOff = offPath || App.SignOutInFlight;
-        var why = offPath ? "erasure in flight; leaving the receipt up"
+        var erasing = App.ErasureInFlight || end.Reason == SessionEndReason.AccountDeleted;
+        var handedOff = erasing || App.SignOutInFlight;
+        var why = erasing ? "erasure in flight; leaving the receipt up"
             : App.SignOutInFlight ? "sign-out in flight; leaving the handover to it"
             : end.Reason switch
             {
@@ -305,11 +305,11 @@ public partial class MainWindow : Window
         if (!Dispatcher.CheckAccess()) { Dispatcher.BeginInvoke(OnStreamDisplaced); return; }
         if (_sessionOver) return;
         _sessionOver = true;
-        var offPath = App.ErasureInFlight;
-        var handedOff = offPath || App.SignOutInFlight;
+        var erasing = App.ErasureInFlight;
+        var handedOff = erasing || App.SignOutInFlight;
         HlsAudioPlayer.Log(!handedOff
             ? "stream displaced: another machine took the audio; closing (session kept)"
-            : offPath
+            : erasing
                 ? "stream displaced: the erasure took the session; leaving the receipt up"
                 : "stream displaced: the sign-out took the session; leaving the handover to it");
         _connectedKhz = 0;
@@ -622,11 +622,11 @@ public partial class MainWindow : Window
         // The bite disc sits up and to the right inside the 10×10 moon, so what is left is a
         // crescent opening toward the top right.
         var bite = new EllipseGeometry(new Point(7.4, 3.4), 4.3, 4.3);
-        var wedge = new CombinedGeometry { GeometryCombineMode = GeometryCombineMode.Exclude, Geometry1 = moon, Geometry2 = bite };
+        var crescent = new CombinedGeometry { GeometryCombineMode = GeometryCombineMode.Exclude, Geometry1 = moon, Geometry2 = bite };
         // Freezing makes the shared static geometry immutable, so every crescent path can use the
         // same instance.
-        wedge.Freeze();
-        return wedge;
+        crescent.Freeze();
+        return crescent;
     }
 
     /// <summary>
@@ -1293,7 +1293,7 @@ public partial class MainWindow : Window
     }
 }
 
-static class TunerSelf
+static class ObjectExtensions
 {
     /// <summary>
     /// Runs an action on a value and returns that same value, so a call such as Freeze can be

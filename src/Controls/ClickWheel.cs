@@ -242,12 +242,12 @@ namespace Tuner.Controls
                 // on the visible half (skipped near the edges, height ∝ cos θ),
                 // then the cylinder shading.
                 dc.DrawRectangle(BarrelBrush, null, bounds);
-                double thetaMax = r * Math.PI / 2;
-                // thetaMax is the arc length to the silhouette (a quarter circumference). The
+                double arcToSilhouette = r * Math.PI / 2;
+                // The arc to the silhouette is a quarter circumference. The
                 // first y is chosen so that y + travel is a multiple of Pitch, which makes the
                 // ridges scroll with Value. With r = 90 and travel = 0, the loop starts at y =
                 // -132 and ends at 132.
-                for (double y = Math.Ceiling((travel - thetaMax) / Pitch) * Pitch - travel; y <= thetaMax; y += Pitch)
+                for (double y = Math.Ceiling((travel - arcToSilhouette) / Pitch) * Pitch - travel; y <= arcToSilhouette; y += Pitch)
                 {
                     double th = y / r;
                     double c = Math.Cos(th);

@@ -8,7 +8,7 @@ using System.Windows.Threading;
 namespace Tuner.Controls;
 
 /// <summary>
-/// The on-chance window's target line: the radar's frequency rolling past — two
+/// The now-playing line rolling past — two
 /// copies of the text abutting and drifting left across a clipped, edge-faded band, so
 /// the join is invisible the instant the motion animation wraps. Scroll = false freezes
 /// the first copy in place while the fade stays. This is a Control with its own visuals
@@ -116,7 +116,7 @@ public sealed class Marquee : Control
 
     private TextBlock MakeText() => new()
     {
-        // The typeface of the radar's frequency readout.
+        // A monospaced typeface for the readout.
         FontFamily = new FontFamily("Courier New"),
         FontSize = FontSize,
         Foreground = Foreground,

@@ -5,10 +5,10 @@ using Tuner.Services.Api;
 
 namespace Tuner.Services;
 
-/// <summary>A signaling close (4409) telling Flow that another session took over.</summary>
+/// <summary>A signaling close (4409) telling RunAsync that another session took over.</summary>
 internal sealed class PresenceSessionOverException : Exception;
 
-/// <summary>A signaling close (4410) telling Flow that the frequency is suspended.</summary>
+/// <summary>A signaling close (4410) telling RunAsync that the frequency is suspended.</summary>
 internal sealed class PresenceFrequencySuspendedException : Exception;
 
 /// <summary>The control-plane signaling socket for the frequency being served: authenticates
@@ -169,9 +169,9 @@ public sealed class ListenerPresence : IDisposable
         var scheme = _baseAddress.Scheme == Uri.UriSchemeHttps ? "wss" : "ws";
         // Appends the token after any existing query: '/signal' becomes '/signal?token=…',
         // '/signal?x=1' becomes '/signal?x=1&token=…'.
-        var query = resolvedSignal!.Query.Length == 0 ? "?" : "&";
+        var separator = resolvedSignal!.Query.Length == 0 ? "?" : "&";
         var uri = new Uri(
-            $"{scheme}://{_baseAddress.Authority}{resolvedSignal.PathAndQuery}{query}token={Uri.EscapeDataString(accessToken)}");
+            $"{scheme}://{_baseAddress.Authority}{resolvedSignal.PathAndQuery}{separator}token={Uri.EscapeDataString(accessToken)}");
 
         using var ws = new ClientWebSocket();
         // Keepalives so a silent half-open socket does not hold this lane open.

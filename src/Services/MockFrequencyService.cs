@@ -103,10 +103,10 @@ public sealed class MockFrequencyService : IFrequencyService
             var rnd = Mulberry32(42);
             string[] starts = ["North", "Golden", "Echo", "Silver", "Harbor", "Canyon", "Red", "Union", "Prairie", "Delta", "Summit", "River", "Lone", "Blue", "Iron", "Star"];
             string[] ends = ["Signal", "Sound", "Voice", "Wave", "Public", "Broadcast", "Community", "Radio", "Air", "Channel"];
-            string[] musicTags = ["Open Lines", "The Drive Home", "City Desk", "Crosstalk", "The Long Wave", "Field Notes", "Night Watch", "The Listening Post"];
+            string[] talkShows = ["Open Lines", "The Drive Home", "City Desk", "Crosstalk", "The Long Wave", "Field Notes", "Night Watch", "The Listening Post"];
             string[] presenters = ["Mara Voss", "Eli Trent", "June Okafor", "Sal Marino", "Petra Lind", "Gus Halloran", "Nadia Reyes", "Cormac Doyle"];
-            string[] musicA = ["Paper Lanterns", "Coldwater", "Sundial", "Glass Harbor", "The Quiet Mile", "Ferris Light", "Homing Signal", "Amber Waves"];
-            string[] musicB = ["The Halfmoons", "Iris & Vale", "Cedar Union", "Lantern City", "The Low Tides", "Meridian Club", "Fox Sister", "Old Signal Choir"];
+            string[] songTitles = ["Paper Lanterns", "Coldwater", "Sundial", "Glass Harbor", "The Quiet Mile", "Ferris Light", "Homing Signal", "Amber Waves"];
+            string[] artists = ["The Halfmoons", "Iris & Vale", "Cedar Union", "Lantern City", "The Low Tides", "Meridian Club", "Fox Sister", "Old Signal Choir"];
 
             var khzPool = new List<int>();
             for (var v = 0; v <= 760; v++)
@@ -136,8 +136,8 @@ public sealed class MockFrequencyService : IFrequencyService
                 var format = rnd() < 0.45 ? StationFormat.Talk : StationFormat.Music;
                 var call = "K" + (char)(65 + (seed % 26)) + (char)(65 + ((seed * 7) % 26)) + (char)(65 + ((seed * 13) % 26));
                 var tag = format == StationFormat.Talk
-                    ? $"{musicTags[(int)(rnd() * musicTags.Length)]} with {presenters[(int)(rnd() * presenters.Length)]}"
-                    : $"{musicA[(int)(rnd() * musicA.Length)]} — {musicB[(int)(rnd() * musicB.Length)]}";
+                    ? $"{talkShows[(int)(rnd() * talkShows.Length)]} with {presenters[(int)(rnd() * presenters.Length)]}"
+                    : $"{songTitles[(int)(rnd() * songTitles.Length)]} — {artists[(int)(rnd() * artists.Length)]}";
                 var color = Colors[seed % Colors.Length];
 
                 // ListenerCount falls in 200..12199.

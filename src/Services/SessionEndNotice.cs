@@ -30,8 +30,8 @@ public static class SessionEndNotice
         // Names only: Enum.TryParse would also take a number, defined or not.
         if (!Enum.GetNames<SessionEndReason>().Contains(args[at + 1])) return null;
         var reason = Enum.Parse<SessionEndReason>(args[at + 1]);
-        var d = Array.IndexOf(args, DetailArg);
-        var detail = d >= 0 && d + 1 < args.Length ? Clean(args[d + 1]) : null;
+        var detailAt = Array.IndexOf(args, DetailArg);
+        var detail = detailAt >= 0 && detailAt + 1 < args.Length ? Clean(args[detailAt + 1]) : null;
         return new SessionEnd(reason, detail);
     }
 

@@ -162,12 +162,12 @@ public partial class AboutYouWindow : Window
     /// <summary>The frequency and the station's name, or the bare frequency when the catalogue has no name for it.</summary>
     private string Describe(int khz)
     {
-        var hz = BandPlan.Format(khz);
+        var frequency = BandPlan.Format(khz);
         // The first catalogue entry with the same kHz supplies the name.
         foreach (var s in _stations)
             if (s.Khz == khz)
-                return hz + " — " + s.Name;
-        return hz;
+                return frequency + " — " + s.Name;
+        return frequency;
     }
 
     private void OnOpenSettingsFolder(object sender, RoutedEventArgs e)

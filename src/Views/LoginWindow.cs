@@ -199,8 +199,8 @@ public partial class LoginWindow : Window
         try
         {
             // 1. Ask the server for the options and turn them into a challenge.
-            (string challengeJson, JsonElement verbatimOptions) options = await _api.PasskeyLoginOptionsAsync(email);
-            var challenge = PasskeyCeremony.Parse(options.challengeJson, options.verbatimOptions);
+            (string userId, JsonElement requestOptions) options = await _api.PasskeyLoginOptionsAsync(email);
+            var challenge = PasskeyCeremony.Parse(options.userId, options.requestOptions);
             byte[] clientDataJson = PasskeyCeremony.BuildClientDataJson(challenge);
 
             // 2. The OS dialog, kept off the UI thread; the owner handle parents

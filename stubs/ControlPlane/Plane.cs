@@ -620,14 +620,14 @@ public sealed class Plane : IDisposable
         }
     }
 
-    private IResult Stats(Func<Freq, bool> rows)
+    private IResult Stats(Func<Freq, bool> include)
     {
         lock (_gate)
         {
             // A suspended station reports no live stage: it keeps its place on the dial, marked.
             return Results.Json(new
             {
-                stations = _freqs.Values.Where(f => f.Broadcast && f.Suspension is null && rows(f)).OrderBy(f => f.Khz)
+                stations = _freqs.Values.Where(f => f.Broadcast && f.Suspension is null && include(f)).OrderBy(f => f.Khz)
                     .Select(f => new StationStatsRow { Khz = f.Khz, ListenerCount = ListenerCountLocked(f.Id), LiveState = f.Seed.LiveState })
                     .ToList(),
             });
